@@ -1,0 +1,3 @@
+using System.Windows.Forms;
+
+public sealed class LogWindowState { public string Status, Delivery; public bool Mail; }
