@@ -108,7 +108,7 @@ public sealed class LogPeriod
     {
         get
         {
-            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "A.Decompress", "Briritia-IAS-Logboek");
+            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenbeTo", "Exquise-IAS-Logboek");
         }
     }
     static System.Web.Script.Serialization.JavaScriptSerializer Serializer()
@@ -205,15 +205,15 @@ public static class LogCatalog
     public static List<LogSource> Sources(LogRoots roots)
     {
         var result = new List<LogSource>();
-        result.Add(new LogSource { Kind = "ClickOnce", Label = "app-logs", Root = System.IO.Path.Combine(roots.Local, "Apps", "2.0"), Filter = "FEBriritia*.log", Recurse = true });
+        result.Add(new LogSource { Kind = "ClickOnce", Label = "app-logs", Root = System.IO.Path.Combine(roots.Local, "Apps", "2.0"), Filter = "FEExquise*.log", Recurse = true });
         result.Add(new LogSource { Kind = "ClickOnce", Label = "ias", Root = System.IO.Path.Combine(roots.Local, "Apps", "2.0"), Filter = "ias.log", Recurse = true });
-        foreach (var kind in new[] { "ClickOnce", "MSIX" }) result.Add(new LogSource { Kind = kind, Label = "RepairTool-Roaming", Root = System.IO.Path.Combine(roots.Roaming, "Briritia", "Briritia RepairTool", "Logs"), Filter = "*", Recurse = true });
+        foreach (var kind in new[] { "ClickOnce", "MSIX" }) result.Add(new LogSource { Kind = kind, Label = "RepairTool-Roaming", Root = System.IO.Path.Combine(roots.Roaming, "Exquise", "Exquise RepairTool", "Logs"), Filter = "*", Recurse = true });
         var packages = System.IO.Path.Combine(roots.Local, "Packages");
         if (System.IO.Directory.Exists(packages) && LogPeriod.SafeDirectory(packages))
             foreach (var package in System.IO.Directory.GetDirectories(packages)) { var name = System.IO.Path.GetFileName(package);
-                if (System.Text.RegularExpressions.Regex.IsMatch(name, "^Valmera\\.Briritia(?:\\.Main\\.Test)?_[A-Za-z0-9]+$") && LogPeriod.SafeDirectory(package)) { result.Add(new LogSource { Kind = "MSIX", Label = name + "/app-logs", Root = System.IO.Path.Combine(package, "LocalCache", "Local", "Valmera", "Briritia", "logs"), Filter = "*", Recurse = true });
-                    result.Add(new LogSource { Kind = "MSIX", Label = name + "/repairtool", Root = System.IO.Path.Combine(package, "LocalCache", "Roaming", "Briritia", "Briritia RepairTool", "Logs"), Filter = "*", Recurse = true }); } }
-        result.Add(new LogSource { Kind = "MSIX", Label = "ias", Root = System.IO.Path.Combine(roots.Shared, "Valmera", "IAS"), Filter = "ias.log" });
+                if (System.Text.RegularExpressions.Regex.IsMatch(name, "^Vertimart\\.Exquise(?:\\.Main\\.Test)?_[A-Za-z0-9]+$") && LogPeriod.SafeDirectory(package)) { result.Add(new LogSource { Kind = "MSIX", Label = name + "/app-logs", Root = System.IO.Path.Combine(package, "LocalCache", "Local", "Vertimart", "Exquise", "logs"), Filter = "*", Recurse = true });
+                    result.Add(new LogSource { Kind = "MSIX", Label = name + "/repairtool", Root = System.IO.Path.Combine(package, "LocalCache", "Roaming", "Exquise", "Exquise RepairTool", "Logs"), Filter = "*", Recurse = true }); } }
+        result.Add(new LogSource { Kind = "MSIX", Label = "ias", Root = System.IO.Path.Combine(roots.Shared, "Vertimart", "IAS"), Filter = "ias.log" });
         result.Add(new LogSource { Kind = "Installer", Label = "Installatielogs", Root = System.IO.Path.Combine(roots.Local, "A.Decompress", "Logs"), Filter = "*.log" });
         return result;
     }
@@ -229,7 +229,7 @@ public static class LogCatalog
 }
 public static class MonitorPreferences
 {
-    public const string Key = "Software\\A.Decompress\\BriritiaIasLogboek";
+    public const string Key = "Software\\RenbeTo\\ExquiseIasLogboek";
     public static void Migrate(bool fresh)
     {
         using (var s = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Key)) { var old = Convert.ToString(s.GetValue("AutoMailEnabled", "0")) == "1";

@@ -8,7 +8,7 @@ using System.Xml;
 public static class SafeEvent
 {
     public static bool Target(string s)
-    { return String.Equals(s, "Briritia.exe", StringComparison.OrdinalIgnoreCase)
+    { return String.Equals(s, "Exquise.exe", StringComparison.OrdinalIgnoreCase)
         || String.Equals(s, "ImageAcquisitionService.exe", StringComparison.OrdinalIgnoreCase); }
     public static string Base(string s)
     { return Path.GetFileName((s ?? "").Replace('/', '\\')); }
@@ -35,7 +35,7 @@ public static class SafeEvent
         if (id == 1026 && provider == ".NET Runtime")
             foreach (XmlNode n in nodes)
             {
-                var m = Regex.Match(n.InnerText, @"(?im)^(?:Application|Toepassing):\s*(Briritia\.exe|ImageAcquisitionService\.exe)\s*$");
+                var m = Regex.Match(n.InnerText, @"(?im)^(?:Application|Toepassing):\s*(Exquise\.exe|ImageAcquisitionService\.exe)\s*$");
                 if (m.Success) { app = m.Groups[1].Value; break; }
             }
         if (!Target(app)) return null;

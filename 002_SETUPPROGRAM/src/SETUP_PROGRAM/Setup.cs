@@ -83,7 +83,7 @@ public sealed class LogPeriod
             return Path.Combine(
                 Environment.GetFolderPath(
                     Environment.SpecialFolder.LocalApplicationData
-                ), "A.Decompress", "Exquise-IAS-Logboek"
+                ), "RenbeTo", "Exquise-IAS-Logboek"
             );
         }
     }
@@ -402,7 +402,7 @@ public static class LogCatalog
 
 public static class MonitorPreferences
 {
-    public const string Key = @"Software\A.Decompress\ExquiseIasLogboek";
+    public const string Key = @"Software\RenbeTo\ExquiseIasLogboek";
 
     public static void Migrate(bool fresh)
     {
