@@ -10,11 +10,11 @@ using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace System.Diagnostics.Eventing.Reader {
- internal enum PathType { LogName=1, FilePath=2 }
+ internal enum PathType { LogName=1 }
 
  internal sealed class EventLogQuery {
-  public readonly string Path, Query; public readonly PathType Type;
-  public EventLogQuery(string path, PathType type, string query) { Path=path; Type=type; Query=query; }
+  public readonly string Path, Query;
+  public EventLogQuery(string path, PathType type, string query) { Path=path; Query=query; }
  }
 
  internal sealed class EventRecord : IDisposable {
@@ -29,7 +29,7 @@ namespace System.Diagnostics.Eventing.Reader {
  internal sealed class EventLogReader : IDisposable {
   readonly Queue<EventRecord> records=new Queue<EventRecord>();
   public EventLogReader(EventLogQuery query) {
-   var dir=query.Type==PathType.LogName?Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"EventLog",query.Path):query.Path;
+   var dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"EventLog",query.Path);
    var ids=new HashSet<string>(Regex.Matches(query.Query,@"EventID=(\d+)").Cast<Match>().Select(m=>m.Groups[1].Value));
    var span=Regex.Match(query.Query,@"timediff\(@SystemTime\) <= (\d+)");
    var list=new List<EventRecord>();
