@@ -38,7 +38,7 @@ public class ModeTests : IDisposable {
   Assert.Equal(0,Logbook.Run(home,"/export",zip));
   using(var archive=ZipFile.OpenRead(zip)) {
    Assert.Equal(new[]{"Gebeurtenissen.jsonl","Rapport.html","Rapport.txt"},archive.Entries.Select(e=>e.FullName).OrderBy(n=>n));
-   using(var r=new StreamReader(archive.GetEntry("Rapport.txt").Open())) Assert.Contains("Meetperiode: "+Logbook.Period(home).Id,r.ReadToEnd());
+   using(var r=new StreamReader(archive.GetEntry("Rapport.txt").Open())) { var text=r.ReadToEnd(); Assert.Contains("Meetperiode: "+Logbook.Period(home).Id,text); Assert.Contains("mail kan naar "+CrashPolicy.Recipient+" zijn",text); }
   }
   var length=new FileInfo(zip).Length;
   Assert.Equal(1,Logbook.Run(home,"/export",zip)); Assert.Equal(length,new FileInfo(zip).Length);
@@ -79,6 +79,6 @@ public class ModeTests : IDisposable {
   Assert.Equal(0,Logbook.Run(home,"/mail-worker"));
   var letter=box.LoadAll().Single(); Assert.Equal("sent_outlook",letter.state);
   var sent=Directory.GetFiles(Path.Combine(Logbook.Data(home),"Outlook","5")).Single();
-  Assert.Contains(CrashPolicy.Subject(letter),File.ReadAllText(sent)); Assert.Equal(Path.GetFileNameWithoutExtension(sent),letter.entryId);
+  Assert.Contains(CrashPolicy.Subject(letter),File.ReadAllText(sent)); Assert.Contains("\"To\":\""+CrashPolicy.Recipient+"\"",File.ReadAllText(sent)); Assert.Equal(Path.GetFileNameWithoutExtension(sent),letter.entryId);
  }
 }

@@ -20,7 +20,7 @@ public sealed class ResponsiveLogWindow : Form {
     public ResponsiveLogWindow(Func<LogWindowState> reader,Func<string,string,string> operation){read=reader;action=operation;Text="Briritia / IAS - achtergrondlogboek 17.15.16";Width=740;Height=520;StartPosition=FormStartPosition.CenterParent;
         StatusLabel=new Label{Left=20,Top=18,Width=690,Height=145,Text="Logboek geopend. Gegevens worden op de achtergrond geladen..."};Controls.Add(StatusLabel);
         delivery=new Label{Left=20,Top=370,Width=690,Height=88};Controls.Add(delivery);
-        mail=new CheckBox{Left=20,Top=282,Width=690,Height=36,Text="Automatische Briritia-uitvalmelding via Outlook naar meldingen@leverancier.example"};mail.Enabled=false;Controls.Add(mail);
+        mail=new CheckBox{Left=20,Top=282,Width=690,Height=36,Text="Automatische Briritia-uitvalmelding via Outlook naar "+CrashPolicy.Recipient};mail.Enabled=false;Controls.Add(mail);
         var b1=Button("Bewaking inschakelen",20,175,180);var b2=Button("Bewaking uitschakelen",215,175,180);var b3=Button("Nieuwe meetperiode starten",410,175,295);
         var b4=Button("Rapport voor Valmera opslaan (ZIP)",20,230,375);var b5=Button("Na Outlook-toestemming opnieuw proberen",20,325,310);var b6=Button("Verzendstatus bekijken",345,325,245);
         b1.Click+=(s,e)=>Work("enable",null,"Bewaking wordt gestart...");b2.Click+=(s,e)=>Work("disable",null,"Bewaking wordt gestopt...");

@@ -51,7 +51,7 @@ public sealed class OutlookCrashTransport : ICrashTransport
                     if (Convert.ToInt32(Get(attachments, "Count")) != 0 || Convert.ToString(Get(mail, "Subject")) != subject || Normalize(Convert.ToString(Get(mail, "Body"))) != Normalize(body)) return new MailOutcome("draft_changed", "own_draft_was_edited");
                 } finally { Release(attachments); }
             }
-            Set(mail, "To", "support@vendor.example"); Set(mail, "CC", ""); Set(mail, "BCC", ""); Set(mail, "Subject", subject); Set(mail, "BodyFormat", 1); Set(mail, "Body", body);
+            Set(mail, "To", CrashPolicy.Recipient); Set(mail, "CC", ""); Set(mail, "BCC", ""); Set(mail, "Subject", subject); Set(mail, "BodyFormat", 1); Set(mail, "Body", body);
             Set(mail, "DeleteAfterSubmit", false);
             sent = Call(ns, "GetDefaultFolder", 5); Set(mail, "SaveSentMessageFolder", sent);
             Call(mail, "Save");

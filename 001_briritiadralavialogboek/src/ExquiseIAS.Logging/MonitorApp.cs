@@ -173,7 +173,7 @@ public static class MonitorApp {
   s.AppendLine("Lokale registratie per Windows-account. Start/stop is geen bewijs van een crash. Windows-gebeurtenissen kunnen ook andere sessies betreffen.");
   s.AppendLine("Procescontrole elke 0,5 seconde: zeer korte processen kunnen ontbreken. Uitval van de computer of bewaking kan een gat geven. Bij herstart worden maximaal 24 uur Windows-meldingen herlezen, uitsluitend binnen deze meetperiode.");
   s.AppendLine("Geen patiëntinhoud, venstertitels, opdrachtregels, geheugendumps of volledige foutteksten worden verzameld. Computernaam en technische procesgegevens zijn wel opgenomen.");
-  s.AppendLine("Logboekbewaring lokaal: maximaal 30 dagen en circa 50 MB. Onverwerkte automatische Exquise-meldingen blijven apart bewaard. Automatische mail kan naar info@ondersteuning.example zijn ingeschakeld; status staat in het logboekvenster. Deze handmatige export wordt niet automatisch verzonden.");
+  s.AppendLine("Logboekbewaring lokaal: maximaal 30 dagen en circa 50 MB. Onverwerkte automatische Exquise-meldingen blijven apart bewaard. Automatische mail kan naar "+CrashPolicy.Recipient+" zijn ingeschakeld; status staat in het logboekvenster. Deze handmatige export wordt niet automatisch verzonden.");
   s.AppendLine("Niet leesbare / gedeeltelijke regels: " + bad);
   s.AppendLine();
   var status=Read(StatusPath); s.AppendLine("Bewaking nu: " + (Fresh(status)?"actief":"niet bevestigd (status ontbreekt, oud of gestopt)"));

@@ -487,7 +487,7 @@ internal static class Setup
             {
                 process.WaitForExit();
                 if (process.ExitCode == 1602) return 1602;
-                if (process.ExitCode == 1601)
+                if (process.ExitCode == 1601 || process.ExitCode == 1719)
                     throw new Exception(
                         "Windows Installer is op deze werkplek niet bereikbaar " +
                         "(1601/1719). Het menu en Exquise/IAS zijn niet gestart. Open de " +
