@@ -78,7 +78,7 @@ public class ModeTests : IDisposable {
   box.Observe(Rows.Exit(6699,exited.AddMinutes(-1),exited)); box.Observe(Rows.Crash(6699,exited));
   Assert.Equal(0,Logbook.Run(home,"/mail-worker"));
   var letter=box.LoadAll().Single(); Assert.Equal("sent_outlook",letter.state);
-  var sent=Directory.GetFiles(Path.Combine(Logbook.Data(home),"Outlook","5")).Single();
-  Assert.Contains(CrashPolicy.Subject(letter),File.ReadAllText(sent)); Assert.Contains("\"To\":\""+CrashPolicy.Recipient+"\"",File.ReadAllText(sent)); Assert.Equal(Path.GetFileNameWithoutExtension(sent),letter.entryId);
+  var sent=Directory.GetFiles(Path.Combine(Logbook.Data(home),"Outlook","5")).Single(); var item=File.ReadAllText(sent);
+  Assert.Contains(CrashPolicy.Subject(letter),item); Assert.Contains("\"To\":\""+CrashPolicy.Recipient+"\"",item); Assert.Equal(Path.GetFileNameWithoutExtension(sent),letter.entryId);
  }
 }
