@@ -113,6 +113,8 @@ public static class CrashPolicy {
 
 public sealed class MailOutcome { public string state, error; public MailOutcome(string state,string error=null) { this.state=state; this.error=error; } }
 
+public interface ICrashTransport { MailOutcome Attempt(CrashLetter letter,Action checkpoint); }
+
 public sealed class CrashMailbox {
  public readonly string Dir; public int UnreadableCount;
  readonly System.Web.Script.Serialization.JavaScriptSerializer json=new System.Web.Script.Serialization.JavaScriptSerializer();

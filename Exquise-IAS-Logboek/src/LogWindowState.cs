@@ -1,3 +1,1 @@
-using System.Windows.Forms;
-
 public sealed class LogWindowState { public string Status, Delivery; public bool Mail; }

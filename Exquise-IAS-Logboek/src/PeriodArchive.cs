@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 public static class PeriodArchive
 {

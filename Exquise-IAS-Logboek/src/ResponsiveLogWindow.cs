@@ -1,16 +1,7 @@
 using System;
-using System.ComponentModel;
-using System.ComponentModel.Design;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
-#pragma warning disable 1591
 public sealed class ResponsiveLogWindow : Form {
     public readonly Label StatusLabel;
     private readonly Label delivery; private readonly CheckBox mail;
@@ -54,7 +45,3 @@ public sealed class ResponsiveLogWindow : Form {
         }){IsBackground=true};t.SetApartmentState(ApartmentState.STA);t.Start();
     }
 }
-#pragma warning restore 1591
-#pragma warning disable 1591
-public interface ICrashTransport { MailOutcome Attempt(CrashLetter letter,Action checkpoint); }
-#pragma warning restore 1591
