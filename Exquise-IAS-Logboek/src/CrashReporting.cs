@@ -106,7 +106,7 @@ public static class CrashPolicy {
   }
   b.AppendLine(); b.AppendLine("Een afwijkende afsluitcode of foutmodule bewijst niet de grondoorzaak. Gewoon afsluiten zonder foutbewijs leidt niet tot automatische mail.");
   b.AppendLine("Dit rapport bevat alleen geselecteerde technische gegevens. Geen patiëntinhoud, venstertitels, bestandslocaties, schermbeelden, geheugendumps of volledige foutteksten.");
-  b.AppendLine("Automatisch opgesteld door het bestaande Exquise/IAS-logboek 17.15.16. IAS-meldingen worden uitsluitend lokaal geregistreerd.");
+  b.AppendLine("Automatisch opgesteld door het bestaande Exquise/IAS-logboek "+MonitorApp.Version+". IAS-meldingen worden uitsluitend lokaal geregistreerd.");
   return b.ToString();
  }
 }

@@ -23,7 +23,7 @@ public sealed class Journal
                 observed.ToUniversalTime() < minimumUtc) return;
             row["local"] = observed.ToLocalTime().ToString("o");
             row["computer"] = Environment.MachineName;
-            row["monitorVersion"] = "17.15.16";
+            row["monitorVersion"] = MonitorApp.Version;
             string file; int n = 0;
             do { file = Path.Combine(Dir, prefix + DateTime.UtcNow.ToString("yyyyMMdd") + "-" + n++.ToString("D3") + ".jsonl"); }
             while (File.Exists(file) && new FileInfo(file).Length >= 2_097_152);

@@ -8,7 +8,7 @@ public sealed class ResponsiveLogWindow : Form {
     private readonly Func<LogWindowState> read; private readonly Func<string,string,string> action;
     private readonly System.Windows.Forms.Timer timer;
     private bool reading,working,setting; private int epoch; private DateTime began,next=DateTime.MinValue;
-    public ResponsiveLogWindow(Func<LogWindowState> reader,Func<string,string,string> operation){read=reader;action=operation;Text="Briritia / IAS - achtergrondlogboek 17.15.16";Width=740;Height=520;StartPosition=FormStartPosition.CenterParent;
+    public ResponsiveLogWindow(Func<LogWindowState> reader,Func<string,string,string> operation){read=reader;action=operation;Text="Briritia / IAS - achtergrondlogboek "+MonitorApp.Version;Width=740;Height=520;StartPosition=FormStartPosition.CenterParent;
         StatusLabel=new Label{Left=20,Top=18,Width=690,Height=145,Text="Logboek geopend. Gegevens worden op de achtergrond geladen..."};Controls.Add(StatusLabel);
         delivery=new Label{Left=20,Top=370,Width=690,Height=88};Controls.Add(delivery);
         mail=new CheckBox{Left=20,Top=282,Width=690,Height=36,Text="Automatische Briritia-uitvalmelding via Outlook naar "+CrashPolicy.Recipient};mail.Enabled=false;Controls.Add(mail);
