@@ -86,7 +86,7 @@ public sealed class NoticeStore
     public void Finish(IEnumerable<string> ids,string state,string paths)
     {
         if(state!="saved" && state!="dismissed") throw new ArgumentException();
-        using (Gate()) { var set=All(); foreach(var n in set.Where(n=>ids.Contains(n.Id)&&n.State=="pending")) { n.State=state; n.SavedPaths=paths; Save(n); } }
+        using (Gate()) { foreach(var n in All().Where(n=>ids.Contains(n.Id)&&n.State=="pending")) { n.State=state; n.SavedPaths=paths; Save(n); } }
     }
     public void Trim(DateTime now)
     {

@@ -57,7 +57,7 @@ public static class MonitorApp {
   using (var key = Registry.CurrentUser.CreateSubKey(Reg)) {
    if (!explicitEnable && Convert.ToString(key.GetValue("Disabled", "0"))=="1") return;
    string sha; using (var sh=SHA256.Create()) using(var f=File.OpenRead(Self)) sha=BitConverter.ToString(sh.ComputeHash(f)).Replace("-","").Substring(0,12);
-   var dir=Path.Combine(Root,"Bin","" + Version + "-"+sha); Directory.CreateDirectory(dir);
+   var dir=Path.Combine(Root,"Bin",Version+"-"+sha); Directory.CreateDirectory(dir);
    var exe=Path.Combine(dir,"Exquise-IAS-Logboek.exe"); if(!File.Exists(exe)) File.Copy(Self,exe);
    using (var run=Registry.CurrentUser.CreateSubKey(Run)) run.SetValue("RenbeToExquiseIasLogboek","\""+exe+"\" /monitor");
    key.SetValue("Disabled", "0");
@@ -115,7 +115,7 @@ public static class MonitorApp {
    var previousStatus=Read(StatusPath);
    var start=new Dictionary<string,object>{{"kind","monitor_started"},{"session",Session},{"finding","Bewaking gestart voor dit Windows-account en deze sessie."}};
    DateTime windowsLogSince = period.Start;
-   if(CrashPolicy.Get(previousStatus,"periodId")==period.Id && previousStatus.ContainsKey("utc")) { DateTime prev; if(DateTime.TryParse(Convert.ToString(previousStatus["utc"]),null,System.Globalization.DateTimeStyles.RoundtripKind,out prev)) { DateTime prevUtc=prev.ToUniversalTime(); windowsLogSince=prevUtc.AddMinutes(-2); } if(windowsLogSince<period.Start) windowsLogSince=period.Start; start["previousHeartbeatUtc"]=previousStatus["utc"]; start["previousRunning"]= previousStatus.ContainsKey("running") ? previousStatus["running"] : false; }
+   if(CrashPolicy.Get(previousStatus,"periodId")==period.Id && previousStatus.ContainsKey("utc")) { DateTime prev; if(DateTime.TryParse(Convert.ToString(previousStatus["utc"]),null,System.Globalization.DateTimeStyles.RoundtripKind,out prev)) windowsLogSince=prev.ToUniversalTime().AddMinutes(-2); if(windowsLogSince<period.Start) windowsLogSince=period.Start; start["previousHeartbeatUtc"]=previousStatus["utc"]; start["previousRunning"]= previousStatus.ContainsKey("running") ? previousStatus["running"] : false; }
    start["periodId"]=period.Id; start["measurementStartedUtc"]=period.StartedUtc;
    var mail=new CrashMailbox(period.DataRoot); var notifications=new Queue<Dictionary<string,object>>(); string mailHealth="OK";
    try { mail.ReviewUnsent(); } catch { mailHealth="Oude wachtrij tijdelijk niet te herbeoordelen; verzenden vereist steeds crashbewijs."; }

@@ -5,11 +5,11 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 public sealed class OutlookCrashTransport : ICrashTransport
 {
-    readonly System.Func<object> application;
-    readonly System.Func<bool> enabled;
+    readonly Func<object> application;
+    readonly Func<bool> enabled;
     public OutlookCrashTransport() : this(() => Marshal.GetActiveObject("Outlook.Application"), () => CrashMailSettings.Enabled) { }
-    public OutlookCrashTransport(System.Func<bool> enabled) : this(() => Marshal.GetActiveObject("Outlook.Application"), enabled) { }
-    public OutlookCrashTransport(System.Func<object> application, System.Func<bool> enabled) { this.application = application; this.enabled = enabled; }
+    public OutlookCrashTransport(Func<bool> enabled) : this(() => Marshal.GetActiveObject("Outlook.Application"), enabled) { }
+    public OutlookCrashTransport(Func<object> application, Func<bool> enabled) { this.application = application; this.enabled = enabled; }
     static object Get(object o, string name, params object[] args) { return o.GetType().InvokeMember(name, BindingFlags.GetProperty, null, o, args); }
     static void Set(object o, string name, object value) { o.GetType().InvokeMember(name, BindingFlags.SetProperty, null, o, new[] { value }); }
     static object Call(object o, string name, params object[] args) { return o.GetType().InvokeMember(name, BindingFlags.InvokeMethod, null, o, args); }
