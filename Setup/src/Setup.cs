@@ -182,13 +182,13 @@ public sealed class LogPeriod
         root = Path.GetFullPath(root);
         if (!SafeDirectory(root)) throw new IOException("Ongeldige logboekmap.");
         Directory.CreateDirectory(root);
-        FileStream mutex = null;
+        FileStream guard = null;
         int attempts = 0;
-        while (mutex == null)
+        while (guard == null)
         {
             try
             {
-                mutex = new FileStream(
+                guard = new FileStream(
                     Path.Combine(root, "measurement.lock"),
                     FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None
                 );
@@ -200,7 +200,7 @@ public sealed class LogPeriod
             }
             attempts++;
         }
-        using (mutex)
+        using (guard)
         {
             if (!fresh)
             {
@@ -278,25 +278,25 @@ public sealed class LogPeriod
         )
         {
             long length = stream.Length;
-            int prefix = (int)Math.Min(4096, length);
-            byte[] bytes = ReadPrefix(stream, prefix);
-            int unit = bytes.Length >= 2 &&
-                ((bytes[0] == 255 && bytes[1] == 254) ||
-                (bytes[0] == 254 && bytes[1] == 255)) ? 2 : 1;
-            bool limit = length == 0;
+            int prefixLength = (int)Math.Min(4096, length);
+            byte[] prefix = ReadPrefix(stream, prefixLength);
+            int unit = prefix.Length >= 2 &&
+                ((prefix[0] == 255 && prefix[1] == 254) ||
+                (prefix[0] == 254 && prefix[1] == 255)) ? 2 : 1;
+            bool ending = length == 0;
             if (length > 0)
             {
                 stream.Position = Math.Max(0, length - unit);
-                byte[] last = ReadPrefix(stream, (int)Math.Min(length, unit));
-                limit = last.Contains((byte)10) || last.Contains((byte)13);
+                byte[] tail = ReadPrefix(stream, (int)Math.Min(length, unit));
+                ending = tail.Contains((byte)10) || tail.Contains((byte)13);
             }
             return new LogCheckpoint
             {
                 Length = length,
-                PrefixLength = prefix,
-                PrefixHash = Hash(bytes),
+                PrefixLength = prefixLength,
+                PrefixHash = Hash(prefix),
                 CreatedUtc = File.GetCreationTimeUtc(path).ToString("o"),
-                EndsWithNewline = limit,
+                EndsWithNewline = ending,
                 Unit = unit
             };
         }
